@@ -1,0 +1,10 @@
+namespace Composition
+{
+	internal enum SlotKind
+	{
+		Alpha,
+		Beta,
+		Gamma,
+		Delta
+	}
+}
