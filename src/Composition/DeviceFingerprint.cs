@@ -146,7 +146,7 @@ namespace Composition
             string encrypted = cipher.Encrypt(record);
 
             Logger.Trace(StringTable.GetString104() + fingerprint);
-            if (RemoteSettings.IsReady()) Logger.Trace(encrypted);
+            if (RemoteSettings.IsReady) Logger.Trace(encrypted);
 
             return encrypted;
         }

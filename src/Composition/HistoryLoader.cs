@@ -399,7 +399,7 @@ namespace Composition
                 {
                     // A payload that fails to deserialize is logged and skipped, and the other
                     // payloads are still merged.
-                    List<HistoryBar> historyData = LZ4MessagePackSerializer.Deserialize<List<HistoryBar>>(data);
+                    List<HistoryBar> historyData = MessagePackSerializer.Deserialize<List<HistoryBar>>(data);
                     historyData.ForEach(hd =>
                     {
                         // Intraday bars with seconds are truncated to the whole minute, so they
@@ -437,7 +437,7 @@ namespace Composition
             {
                 try
                 {
-                    List<HistoryTick> historyData = LZ4MessagePackSerializer.Deserialize<List<HistoryTick>>(data);
+                    List<HistoryTick> historyData = MessagePackSerializer.Deserialize<List<HistoryTick>>(data);
                     int sameSecond = 1;
                     for (var i = 0; i < historyData.Count; i++)
                     {

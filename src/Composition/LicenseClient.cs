@@ -20,10 +20,10 @@ namespace Composition
 
         internal async Task<bool> PingServerAsync()
         {
-            if (string.IsNullOrEmpty(RemoteSettings.Channel())) return false;
+            if (string.IsNullOrEmpty(RemoteSettings.Channel)) return false;
             try
             {
-                HttpResponseMessage response = await httpClient.GetAsync(RemoteSettings.BaseUrl() + StringTable.GetString163() + RemoteSettings.Channel());
+                HttpResponseMessage response = await httpClient.GetAsync(RemoteSettings.BaseUrl() + StringTable.GetString163() + RemoteSettings.Channel);
                 response.EnsureSuccessStatusCode();
                 return true;
             }catch (Exception)
@@ -109,13 +109,13 @@ namespace Composition
                         }
                         else
                         {
-                            RemoteSettings.ProductId(response.Data);
+                            RemoteSettings.ProductId = response.Data;
                             LicenseStore store = LicenseStore.GetInstance();
                             store.ParseLicenseData(payload);
 
-                            if (RemoteSettings.IsReady())
+                            if (RemoteSettings.IsReady)
                             {
-                                logger.Info(RemoteSettings.ProductId());
+                                logger.Info(RemoteSettings.ProductId);
                                 logger.Info(payload);
                             }
                             callback(1, response);
@@ -129,7 +129,7 @@ namespace Composition
             }
         }
 
-        internal void ClearLicense() => RemoteSettings.ProductId(StringTable.GetString4());
+        internal void ClearLicense() => RemoteSettings.ProductId = StringTable.GetString4();
 
 
         private readonly NLog.Logger logger = LogManager.GetCurrentClassLogger();

@@ -55,7 +55,7 @@ namespace Composition
 
             string[] sections = data.Split(new char[]{';'}, StringSplitOptions.RemoveEmptyEntries);
             this.SetStatusText(sections[1]);
-            RemoteSettings.Channel(this.GetStatusText());
+            RemoteSettings.Channel = this.GetStatusText();
 
             string[] packages = sections[2].Split(new char[]{':'}, StringSplitOptions.RemoveEmptyEntries);
             foreach (string package in packages)

@@ -15,13 +15,14 @@ namespace Composition
         private static  IServiceProvider AssembleModule()
         {
             ServiceCollection.AddSingleton<LicenseClient>();
-            ServiceCollection.AddSingleton<QuoteCache>();
+            ServiceCollection.AddSingleton<TickHubClient>();
             ServiceCollection.AddSingleton<TickPublisher>();
             ServiceCollection.AddSingleton<HistoryLoader>();
             ServiceCollection.AddSingleton<SymbolStateStore>();
             ServiceCollection.AddSingleton<LicenseFetcher>();
             ServiceCollection.AddSingleton<RecordWriter>();
             ServiceCollection.AddSingleton<HistoryClient>();
+            ServiceCollection.AddSingleton<IMasterController>(provider => provider.GetRequiredService<HistoryClient>());
             return ServiceCollectionContainerBuilderExtensions.BuildServiceProvider(ServiceCollection);
         }
 

@@ -2,9 +2,8 @@ namespace Composition
 {
 	internal enum SlotKind
 	{
-		Alpha,
-		Beta,
-		Gamma,
-		Delta
+		Disconnected,
+		Connected,
+		Faulted
 	}
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
@@ -20,11 +21,24 @@ namespace Composition
     internal class TickHubClient
     {
         private readonly ILogger logger = LogManager.GetCurrentClassLogger();
-        private readonly string hubUrl = StringTable.GetString32();
+        private readonly string hubUrl = RemoteSettings.ServerUrl + StringTable.GetString32();
         private HubConnection connection;
         private SlotKind connectionState = SlotKind.Disconnected;
         private CancellationTokenSource cancellation;
         private bool isShuttingDown = false;
+        private Periodicity? periodicity;
+        private readonly SemaphoreSlim requests = new SemaphoreSlim(1);
+        private readonly TickPublisher publisher;
+        private readonly HistoryClient historyClient;
+        private readonly ConcurrentDictionary<string, RecentInfo> recentInfos = new ConcurrentDictionary<string, RecentInfo>();
+        private readonly ConcurrentDictionary<string, Action<RecentInfo>> recentInfoCallbacks = new ConcurrentDictionary<string, Action<RecentInfo>>();
+
+        public TickHubClient(TickPublisher publisher, HistoryClient historyClient)
+        {
+            this.publisher = publisher;
+            this.historyClient = historyClient;
+            CreateConnection();
+        }
 
         /// <summary>
         /// Cancelling first stops any StartAsync or InvokeAsync that is still pending.
@@ -89,9 +103,12 @@ namespace Composition
 
             try
             {
+                // Each connection is made anew, with the product id of now.
+                CreateConnection();
                 // Start the connection
                 await connection.StartAsync(cancellation.Token);
                 connectionState = SlotKind.Connected;
+                if (periodicity.HasValue) SendPeriodicity(periodicity.Value);
                 CoreBridge.PluginCallback?.Invoke((byte) CoreBridgeActionFlags.OnConnected,
                     StringTable.GetString154());
                 logger.Info(StringTable.GetString155());
@@ -106,8 +123,89 @@ namespace Composition
             }
         }
 
+        /// <summary>
+        /// Each tick goes to the publisher under its ticker and updates that ticker's recent info.
+        /// </summary>
         private void OnTicks(List<Tick> list)
         {
+            foreach (Tick tick in list)
+            {
+                publisher.PublishTick(tick.Ticker, tick);
+                RecentInfo info = recentInfos.GetOrAdd(tick.Ticker, ticker => new RecentInfo { Name = ticker });
+                info.fLast = tick.Price;
+                info.fTradeVol = tick.Qty;
+                info.fTotalVol = tick.Volume;
+                info.fOpenInt = tick.Oi;
+                info.nDateUpdate = tick.Ltd.Year * 10000 + tick.Ltd.Month * 100 + tick.Ltd.Day;
+                info.nTimeUpdate = tick.Ltd.Hour * 10000 + tick.Ltd.Minute * 100 + tick.Ltd.Second;
+                info.nStatus = RecentInfoStatus.Update | RecentInfoStatus.Trade;
+                info.nBitmap = RecentInfoField.Last | RecentInfoField.TradeVol | RecentInfoField.TotalVol | RecentInfoField.OpenInt | RecentInfoField.DateUpdated;
+                if (recentInfoCallbacks.TryGetValue(tick.Ticker, out var callback))
+                    callback(info);
+            }
+        }
+
+        /// <summary>
+        /// The recent info of the host's ticker, kept under its live feed name; callback is called with
+        /// the host's ticker on each later update.
+        /// </summary>
+        internal RecentInfo GetRecentInfo(string ticker, Action<string, RecentInfo> callback)
+        {
+            string symbol = historyClient.ResolveSymbol(ticker);
+            recentInfoCallbacks[symbol] = info => callback?.Invoke(ticker, info);
+            return recentInfos.GetOrAdd(symbol, _ => new RecentInfo { Name = ticker });
+        }
+
+        /// <summary>
+        /// An empty or null ticker drops every recent info. Any other value drops just that ticker's.
+        /// </summary>
+        internal void ResetRecentInfo(string ticker = "")
+        {
+            if (string.IsNullOrEmpty(ticker))
+            {
+                recentInfos.Clear();
+                recentInfoCallbacks.Clear();
+            }
+            else
+            {
+                string symbol = historyClient.ResolveSymbol(ticker);
+                recentInfos.TryRemove(symbol, out _);
+                recentInfoCallbacks.TryRemove(symbol, out _);
+            }
+        }
+
+        /// <summary>
+        /// The hub is told the host's periodicity now when connected, else once it connects.
+        /// </summary>
+        internal async void SendPeriodicity(Periodicity value)
+        {
+            periodicity = value;
+            try
+            {
+                if (connectionState == SlotKind.Connected)
+                    await connection.InvokeAsync(StringTable.GetString168(), (int) value, cancellation.Token);
+            }
+            catch (Exception ex)
+            {
+                logger.Error(ex);
+            }
+        }
+
+        /// <summary>
+        /// Asks for each symbol's ticks, one request at a time, so that one connection serves them all.
+        /// </summary>
+        internal async void Subscribe(List<string> symbols)
+        {
+            await requests.WaitAsync();
+            try
+            {
+                foreach (string symbol in symbols)
+                    await RequestTicksAsync(symbol, 0);
+            }
+            finally
+            {
+                requests.Release();
+            }
         }
 
         private void RegisterHandlers()

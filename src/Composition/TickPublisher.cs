@@ -136,7 +136,7 @@ namespace Composition
                 DownloadHistory(symbol, ticker, str, dt, false);
                 // The live feed is subscribed only after the history download has returned,
                 // because the download blocks.
-                ServiceHost.GetProvider().GetRequiredService<QuoteCache>().Subscribe(new List<string> { historyClient.ResolveSymbol(symbol) });
+                ServiceHost.GetProvider().GetRequiredService<TickHubClient>().Subscribe(new List<string> { historyClient.ResolveSymbol(symbol) });
             }
 
 
@@ -212,7 +212,7 @@ namespace Composition
 
             try
             {
-                var rawTicks = LZ4MessagePackSerializer.Deserialize<List<HistoryTick>>(data);
+                var rawTicks = MessagePackSerializer.Deserialize<List<HistoryTick>>(data);
                 tckBuf.TryReceiveAll(out var dtd);
                 var i = 1;
                 for (var index = 0; index < rawTicks.Count; index++)

@@ -22,7 +22,7 @@ namespace PrinoNor.Client.Core
 
         static NLog.Logger log;
 
-        static SignalrClient streaming;
+        static TickHubClient streaming;
 
         static ConcurrentDictionary<string, bool> reValidated = new ConcurrentDictionary<string, bool>();
 
@@ -30,7 +30,7 @@ namespace PrinoNor.Client.Core
 
         static HistoryLoader historyLoader;
 
-        static LocalHistoryDataSource history;
+        static RecordWriter history;
 
         static bool shutdownRequested;
 
@@ -57,14 +57,14 @@ namespace PrinoNor.Client.Core
         static CoreBridge()
         {
             log = NLog.LogManager.GetCurrentClassLogger();
-            streaming = ServiceHost.GetProvider().GetRequiredService<SignalrClient>();
+            streaming = ServiceHost.GetProvider().GetRequiredService<TickHubClient>();
 
             reValidated = new ConcurrentDictionary<string, bool>();
             publisher = ServiceHost.GetProvider().GetRequiredService<TickPublisher>();
             historyLoader = ServiceHost.GetProvider().GetRequiredService<HistoryLoader>();
-            history = ServiceHost.GetProvider().GetRequiredService<LocalHistoryDataSource>();
+            history = ServiceHost.GetProvider().GetRequiredService<RecordWriter>();
 
-            CompositeResolver.RegisterAndSetAsDefault(NativeDateTimeResolver.Instance, StandardResolver.Instance);
+            MessagePackSerializer.DefaultOptions = MessagePackSerializerOptions.Standard.WithResolver(CompositeResolver.Create(NativeDateTimeResolver.Instance, StandardResolver.Instance)).WithCompression(MessagePackCompression.Lz4Block);
 
 
             var backgorundthread = new Thread(NotifyUpdate) { IsBackground = true, Name = StringTable.GetString3() };
@@ -104,7 +104,7 @@ namespace PrinoNor.Client.Core
             var licenseClient = ServiceHost.GetProvider().GetRequiredService<LicenseClient>();
             licenseClient.ClearLicense();
 
-            streaming.GetRecentInfo(StringTable.GetString4(), 0);
+            streaming.ResetRecentInfo(StringTable.GetString4());
             publisher.Clear();
             RemoteSettings.Flags.Clear();
         }
@@ -122,7 +122,7 @@ namespace PrinoNor.Client.Core
         {
             SetShutdownRequested(true);
             Disconnect();
-            streaming.StopAsync().Wait();
+            streaming.ShutdownAsync().Wait();
             history.Clear();
         }
 
