@@ -23,26 +23,25 @@ namespace BackEnd.Tests
             License(50);
         }
 
-        private static (byte Code, string Msg) Validate(string uid, string pwd)
+        private static Task<(byte Code, string Msg)> Validate(string uid, string pwd)
         {
-            var answer = new TaskCompletionSource<(byte, string)>();
+            var answer = new TaskCompletionSource<(byte Code, string Msg)>();
             CoreBridge.Validate((code, res) => answer.TrySetResult((code, res.Msg)), uid, pwd);
-            Assert.True(answer.Task.Wait(TimeSpan.FromSeconds(15)));
-            return answer.Task.Result;
+            return answer.Task.WaitAsync(TimeSpan.FromSeconds(15));
         }
 
         [Fact]
-        public void Licence_server_stand_in_refuses_both_record_forms_and_the_package_list()
+        public async Task Licence_server_stand_in_refuses_both_record_forms_and_the_package_list()
         {
-            Assert.Equal((3, LicenceServer.Refusal), Validate("", ""));
-            Assert.Equal((3, LicenceServer.Refusal), Validate("user", "secret"));
-            Assert.Null(CoreBridge.License().Result);
+            Assert.Equal((3, LicenceServer.Refusal), await Validate("", ""));
+            Assert.Equal((3, LicenceServer.Refusal), await Validate("user", "secret"));
+            Assert.Null(await CoreBridge.License());
 
             string server = RemoteSettings.ServerUrl;
             RemoteSettings.ServerUrl = "http://127.0.0.1:1/";
             try
             {
-                Assert.Equal(9, Validate("", "").Code);
+                Assert.Equal(9, (await Validate("", "")).Code);
             }
             finally
             {
@@ -72,7 +71,7 @@ namespace BackEnd.Tests
         }
 
         [Fact]
-        public void Live_ticks_need_a_product_id_then_reach_quotes_and_recent_info_until_disconnect()
+        public async Task Live_ticks_need_a_product_id_then_reach_quotes_and_recent_info_until_disconnect()
         {
             RemoteSettings.ProductId = null;
             GetQuotes("NOID", Periodicity.OneTick, -1, new Quotation[10]);
@@ -91,8 +90,7 @@ namespace BackEnd.Tests
             int notified = fixture.Notified;
             fixture.PostTick($"LIVE,{Today:yyyy-MM-dd} 12:00:00,110,9,7");
 
-            Assert.True(updated.Task.Wait(TimeSpan.FromSeconds(15)));
-            (string name, RecentInfo recent) = updated.Task.Result;
+            (string name, RecentInfo recent) = await updated.Task.WaitAsync(TimeSpan.FromSeconds(15));
             Assert.Equal(("LIVE", 110f, 9f, 16f), (name, recent.fLast, recent.fTradeVol, recent.fTotalVol));
             Assert.True(fixture.Notified > notified);
             Assert.Equal(9, GetQuotes("LIVE", Periodicity.OneTick, 7, quotes));
