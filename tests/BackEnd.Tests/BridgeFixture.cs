@@ -63,8 +63,8 @@ namespace BackEnd.Tests
             License(50);
             RemoteSettings.Flags["ACME"] = true;
 
-            WaitUntil(CoreBridge.GetShutdownRequested, 20);
-            Thread.Sleep(1500);
+            // PerformCleanup sets the shutdown flag first and clears the watch list last.
+            WaitUntil(() => CoreBridge.GetShutdownRequested() && CoreBridge.ActiveTicker() == "", 20);
             CleanupNotified = Notified;
             CleanupState = (RemoteSettings.ProductId, RemoteSettings.Flags.Count, CoreBridge.ActiveTicker());
             CleanupQuotes = new[] { Quote(Today.AddHours(9), 7), Quote(Today.AddHours(10), 8), default };
