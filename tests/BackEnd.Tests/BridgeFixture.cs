@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Threading;
 using Composition;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using PrinoNor.Client.Core;
 using PrinoNor.Client.Core.Models;
 using Xunit;
@@ -96,11 +97,16 @@ namespace BackEnd.Tests
 
         /// <summary>
         /// Calls GetQuotesEx as the host does, each time with the last valid index it returned, until
-        /// count quotes are valid or 15 s have passed; returns the valid quotes.
+        /// count quotes are valid or 15 s have passed; returns the valid quotes. The second call waits
+        /// until the downloads that the first one started are in, so that live ticks filling the array
+        /// first do not open the merge before the history has arrived.
         /// </summary>
         public static Quotation[] Load(string ticker, Periodicity periodicity, int count, Quotation[] quotes = null, int lastValid = -1)
         {
             quotes = quotes ?? new Quotation[100];
+            SymbolState state = ServiceHost.GetProvider().GetRequiredService<SymbolStateStore>().GetOrCreate(ticker);
+            lastValid = GetQuotes(ticker, periodicity, lastValid, quotes) - 1;
+            WaitUntil(() => state.IsFailed && state.IsPaused && state.IsClosed, 15);
             WaitUntil(() => (lastValid = GetQuotes(ticker, periodicity, lastValid, quotes) - 1) + 1 >= count, 15);
             return quotes.Take(lastValid + 1).ToArray();
         }
