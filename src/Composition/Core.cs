@@ -46,16 +46,14 @@ namespace Composition
         }
 
         /// <summary>
-        /// Reading and then assigning is not atomic. Two callers racing on a new ticker can each
-        /// get a different state object, and the last write wins.
+        /// Two callers racing on a new ticker get the same state object.
         /// </summary>
         internal SymbolState GetOrCreate(string ticker)
         {
             if (states.TryGetValue(ticker, out var d))
                 return d;
             d = new SymbolState {Symbol = ticker};
-            states[ticker] = d;
-            return d;
+            return states.GetOrAdd(ticker, d);
         }
 
         public void Remove(string ticker)

@@ -188,7 +188,7 @@ namespace Composition
                         string urlQuery = isEuronext
                             ? string.Format(StringTable.GetString47(), masData.ExpiryDate, masData.UnderlyingTicker, tsFi)
                             : string.Format(StringTable.GetString46(), extSymbol, tsFi);
-                        HandleExtensionHistory(symbol, urlQuery, false).ConfigureAwait(false);
+                        HandleExtensionHistory(symbol, urlQuery, true).ConfigureAwait(false);
                     }
                 }
                 else
@@ -282,10 +282,8 @@ namespace Composition
                 var bytes = await _httpClient.GetByteArrayAsync(RemoteSettings.CultureUrl + url).ConfigureAwait(false);
                 if (bytes.Length != 0)
                 {
-                    // Check-then-set on a concurrent dictionary can lose a block if two responses
-                    // for the same symbol arrive together.
                     if (!_buffers.TryGetValue(symbol, out BufferBlock<byte[]> deBuffer))
-                        _buffers[symbol] = deBuffer = new BufferBlock<byte[]>();
+                        deBuffer = _buffers.GetOrAdd(symbol, new BufferBlock<byte[]>());
                     deBuffer.Post(bytes);
                 }
 
@@ -316,7 +314,7 @@ namespace Composition
                 if (bytes.Length != 0)
                 {
                     if (!_extBuffers.TryGetValue(symbol, out BufferBlock<byte[]> deBuffer))
-                        _extBuffers[symbol] = deBuffer = new BufferBlock<byte[]>();
+                        deBuffer = _extBuffers.GetOrAdd(symbol, new BufferBlock<byte[]>());
                     deBuffer.Post(bytes);
                 }
 

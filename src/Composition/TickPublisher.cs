@@ -24,7 +24,7 @@ namespace Composition
         private readonly HttpClient httpClient;
         private readonly ConcurrentDictionary<string, BufferBlock<byte[]>> historyBuffers;
         private readonly HistoryClient historyClient;
-        private readonly Dictionary<string, object> locks;
+        private readonly ConcurrentDictionary<string, object> locks;
 
         public TickPublisher(SymbolStateStore store, HistoryClient client)
         {
@@ -34,7 +34,7 @@ namespace Composition
             stateStore = store;
             httpClient = new HttpClient();
             historyBuffers = new ConcurrentDictionary<string, BufferBlock<byte[]>>();
-            locks = new Dictionary<string, object>();
+            locks = new ConcurrentDictionary<string, object>();
         }
 
         /// <summary>
@@ -45,9 +45,8 @@ namespace Composition
         {
             if (!tickBuffers.TryGetValue(symbol, out var tckBuf))
             {
-                tckBuf = new BufferBlock<Tick>();
-                tickBuffers[symbol] = tckBuf;
-                locks[symbol] = new object();
+                tckBuf = tickBuffers.GetOrAdd(symbol, new BufferBlock<Tick>());
+                locks.TryAdd(symbol, new object());
             }
 
             lock (locks[symbol])
@@ -172,7 +171,7 @@ namespace Composition
                         // The lock is created here if no live tick has arrived yet, so LoadTicks
                         // runs under the same lock as PublishTick.
                         if (!locks.TryGetValue(symbol, out var tckBuf))
-                            locks[symbol] = new object();
+                            locks.TryAdd(symbol, new object());
 
                         lock (locks[symbol])
                         {
@@ -206,8 +205,7 @@ namespace Composition
         {
             if (!tickBuffers.TryGetValue(symbol, out var tckBuf))
             {
-                tckBuf = new BufferBlock<Tick>();
-                tickBuffers[symbol] = tckBuf;
+                tckBuf = tickBuffers.GetOrAdd(symbol, new BufferBlock<Tick>());
             }
 
             try
@@ -256,6 +254,7 @@ namespace Composition
             catch (Exception generalEx)
             {
                 logger.Error(StringTable.GetString84() + (RemoteSettings.IsReady ? generalEx.ToString() : generalEx.Message));
+                throw;
             }
         }
 

@@ -30,7 +30,7 @@ namespace BackEnd.Tests
     {
         public const string Name = "bridge";
         public static readonly DateTime Today = DateTime.Today;
-        public static readonly string[] Symbols = { "TCK", "BARS", "EURX", "HOST", "SIZE", "BFL", "LIVE", "GLOBEX" };
+        public static readonly string[] Symbols = { "TCK", "BARS", "EURX", "HOST", "SIZE", "BFL", "LIVE", "GLOBEX", "EODH" };
 
         private readonly WebApplication server;
         private int notified;

@@ -68,6 +68,10 @@ namespace BackEnd.Tests
             Assert.Equal(new[] { (Day1, 101f), (Day2, 103f), (Today.AddMinutes(555), 104f), (Today.AddSeconds(33320), 105f) },
                 quotes.Select(Bar));
             Assert.Equal(35f, quotes[0].Volume);
+
+            var host = new[] { Quote(Day1.AddDays(-5), 50, true), Quote(Day1, 999, true), default, default, default, default };
+            Assert.Equal(new[] { (Day1.AddDays(-5), 50f), (Day1, 101f), (Day2, 103f), (Today.AddMinutes(555), 104f), (Today.AddSeconds(33320), 105f) },
+                Load("EODH", Periodicity.EndOfDay, 5, host, 1).Select(Bar));
         }
 
         [Fact]

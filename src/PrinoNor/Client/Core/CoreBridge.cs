@@ -256,7 +256,8 @@ namespace PrinoNor.Client.Core
 
         private static bool IsApplicationActive()
         {
-            return Process.GetCurrentProcess().MainWindowHandle != IntPtr.Zero;
+            using (Process process = Process.GetCurrentProcess())
+                return process.MainWindowHandle != IntPtr.Zero;
         }
 
         public static async Task<List<LicenseInfo>> License()
